@@ -112,8 +112,8 @@ public class Structure
         // Row 1 of the TypeDef table is the module placeholder type; it is left out only when it
         // declares no members or nested types, so a placeholder holding global fields or methods
         // is still listed.
-        Boolean ingore = typeDefinition.MetadataToken.RID == 0x00000001 && isEmpty(typeDefinition);
-        if (true == ingore) return;
+        Boolean ignore = typeDefinition.MetadataToken.RID == 0x00000001 && isEmpty(typeDefinition);
+        if (true == ignore) return;
 
         types.Add(typeDefinition.FullName);
     }
